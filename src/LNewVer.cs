@@ -1,0 +1,72 @@
+using System;
+using System.Net;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Windows;
+using System.Windows.Controls;
+
+using Launcher.Json.Structures;
+
+namespace Launcher
+{
+    public partial class LNewVer : Window
+    {
+        private Boolean m_IsLauncherRussian = Configuration.Instance.DefaultLanguage.ToString() == "ru-RU";
+        private Uri m_LauncherLink = new Uri("https://updates.example/launcher/exe/LanbeVia.exe");
+
+        public LNewVer()
+        {
+            InitializeComponent();
+            DownloadProgress.Visibility = Visibility.Hidden;
+        }
+
+        private void CloseLauncher()
+        {
+            Application.Current.Shutdown();
+        }
+
+        private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+        {
+            CloseLauncher();
+        }
+
+        private void m_ManualUpdateButton_Click(object sender, RoutedEventArgs e)
+        {
+            Process.Start(m_LauncherLink.ToString());
+            CloseLauncher();
+        }
+
+        private void m_AutoUpdateButton_Click(object sender, RoutedEventArgs e)
+        {
+            m_TextBlock.Text = m_IsLauncherRussian ? "Идет загрузка..." : "Downloading...";
+            DownloadProgress.Visibility = Visibility.Visible;
+            m_AutoUpdateButton.Visibility = Visibility.Hidden;
+            m_ManualUpdateButton.Visibility = Visibility.Hidden;
+
+            try
+            {
+                WebClient m_Client = new WebClient();
+                m_Client.DownloadProgressChanged += new DownloadProgressChangedEventHandler(
+                (_sender, _e) => DownloadProgress.Value = _e.ProgressPercentage);
+
+                m_Client.DownloadFileCompleted += new AsyncCompletedEventHandler(DownloadCompleted);
+                m_Client.DownloadFileAsync(m_LauncherLink, "New_LanbeVia.exe");
+            }
+            catch
+            { }
+        }
+
+        private void DownloadCompleted(object sender, AsyncCompletedEventArgs e)
+        {
+            try
+            {
+                if (!e.Cancelled && e.Error == null)
+                    Process.Start("New_LanbeVia.exe");
+
+                Process.GetCurrentProcess().Kill();
+            }
+            catch
+            { }
+        }
+    }
+}
