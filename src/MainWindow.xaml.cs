@@ -530,10 +530,9 @@ namespace Launcher
                         TaskbarProgress.ProgressValue = currentProgress / 100;
                         progress.Value = currentProgress;
 
-                        // The stopwatch is reset after each file, but m_totalBytesReceived spans
-                        // all files. The speed therefore divides all bytes so far by the current
-                        // file's elapsed time only.
-                        double currentSpeed = m_totalBytesReceived / sw.Elapsed.TotalSeconds;
+                        // The stopwatch is reset after each file, so the speed is the current
+                        // file's bytes over the current file's elapsed time.
+                        double currentSpeed = m_prevReceived / sw.Elapsed.TotalSeconds;
                         string info = $"{GetResourceValue<string>("m_Downloaded")} ({m_downloadedFiles} / {m_countFilesToDownload}) : {DetectSize(m_totalBytesReceived)}  /  {DetectSize(m_totalBytesToReceive)}";
 
                         // Вычисление остатка от скорости загрузки
@@ -566,6 +565,7 @@ namespace Launcher
                 };
 
                 // Начало скачивания файла
+                Directory.CreateDirectory(Path.GetDirectoryName(entry.FileName));
                 http.DownloadFileAsync(new Uri(entry.URL), entry.FileName);
             }
         }
@@ -781,7 +781,11 @@ namespace Launcher
             }
         }
 
-        private void Btn_settings_Click(object sender, RoutedEventArgs e) => ShowModalWithEffect(new Settings());
+        private void Btn_settings_Click(object sender, RoutedEventArgs e)
+        {
+            ShowModalWithEffect(new Settings());
+            ComboxLoad();
+        }
         private void LangClick(object sender, RoutedEventArgs e)
         {
             var lang = App.Language;
