@@ -61,12 +61,25 @@ namespace Launcher
             try
             {
                 if (!e.Cancelled && e.Error == null)
+                {
                     Process.Start("New_LanbeVia.exe");
-
-                Process.GetCurrentProcess().Kill();
+                    Process.GetCurrentProcess().Kill();
+                }
+                else
+                    UpdateFailed();
             }
             catch
-            { }
+            {
+                UpdateFailed();
+            }
+        }
+
+        private void UpdateFailed()
+        {
+            m_TextBlock.Text = m_IsLauncherRussian ? "Не удалось обновить лаунчер" : "The launcher could not be updated";
+            DownloadProgress.Visibility = Visibility.Hidden;
+            m_AutoUpdateButton.Visibility = Visibility.Visible;
+            m_ManualUpdateButton.Visibility = Visibility.Visible;
         }
     }
 }

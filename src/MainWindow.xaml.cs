@@ -326,6 +326,15 @@ namespace Launcher
             File.CreateText(m_ConfigPath).Dispose();
         }
 
+        private void ShowErrorAndShutdown(Exception p_Error)
+        {
+            this.Dispatcher.BeginInvoke(new Action(() =>
+            {
+                MessageBox.Show(p_Error.Message + "\n\n" + p_Error.InnerException, p_Error.Source);
+                Application.Current.Shutdown();
+            }));
+        }
+
         // Загрузка новостей
         private void LoadNews()
         {
@@ -395,8 +404,13 @@ namespace Launcher
             {
                 webClient.DownloadStringCompleted += (_s, _e) =>
                 {
-                    // _e.Result throws if the download failed. The version check passes when the
-                    // remote text merely contains this file version string.
+                    // A failed request shows its error and shuts down, as UpdateClient does. The
+                    // version check passes when the remote text merely contains this file version string.
+                    if (_e.Error != null)
+                    {
+                        ShowErrorAndShutdown(_e.Error);
+                        return;
+                    }
                     string latestVersion = _e.Result;
                     this.Dispatcher.BeginInvoke(new Action(() =>
                     {
@@ -536,7 +550,8 @@ namespace Launcher
                         string info = $"{GetResourceValue<string>("m_Downloaded")} ({m_downloadedFiles} / {m_countFilesToDownload}) : {DetectSize(m_totalBytesReceived)}  /  {DetectSize(m_totalBytesToReceive)}";
 
                         // Вычисление остатка от скорости загрузки
-                        TimeSpan time = TimeSpan.FromSeconds(m_totalBytesToReceive / currentSpeed - m_totalBytesReceived / currentSpeed);
+                        // Until the current file has bytes there is no speed, and the time left shows as zero.
+                        TimeSpan time = currentSpeed > 0 ? TimeSpan.FromSeconds(m_totalBytesToReceive / currentSpeed - m_totalBytesReceived / currentSpeed) : TimeSpan.Zero;
                         labelprogress.Content = info + " (" + DetectSize(currentSpeed) + "/s) ~" + string.Format(time.Format(), time);
                     }));
                     #endregion
@@ -545,6 +560,13 @@ namespace Launcher
                 // Обработка события окончания загрузки
                 http.DownloadFileCompleted += (s, e) =>
                 {
+                    // A failed file shows its error and shuts down; the next start checks the files again.
+                    if (e.Error != null)
+                    {
+                        ShowErrorAndShutdown(e.Error);
+                        return;
+                    }
+
                     // Called after every file, including non-final ones, so the idle state is
                     // briefly shown. The next _StartDownload call posts visible=true again while
                     // the queue is not empty.
@@ -556,9 +578,9 @@ namespace Launcher
 
                     // Подсчет скачанных файлов (+Очистка данных для WebClient'а)
                     m_downloadedFiles++;
-                    // Must be cleared before the next file starts, because the next file's
-                    // BytesReceived counts again from 0.
-                    m_prevReceived = 0;
+                    // Cleared on the dispatcher, after the progress updates queued for this file,
+                    // because the next file's BytesReceived counts again from 0.
+                    this.Dispatcher.BeginInvoke(new Action(() => m_prevReceived = 0));
 
                     // Следующий файл
                     _StartDownload();
@@ -656,7 +678,7 @@ namespace Launcher
                 if (Configuration.Instance.AutoLogin)
                 {
                     // This cast assumes a selected item. If none is selected, the access throws
-                    // and the catch below silently skips launching.
+                    // and the catch below shows the error instead of launching.
                     Configuration.Credentials password = (Configuration.Credentials)acc_list.SelectedItem;
                     accountName = "SET accountName \"" + password.Login + "&" + password.GetPasswordForLua() + "\"";
 
@@ -686,7 +708,10 @@ namespace Launcher
                     go.Start();
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, ex.Source);
+            }
         }
 
         private void ShowModalWithEffect(Window window)
@@ -711,8 +736,8 @@ namespace Launcher
         {
             if (e.RightButton == MouseButtonState.Released)
             {
-                // A new tray icon is created on each right-click release; double-clicking it only
-                // hides it again.
+                // A new tray icon is created on each right-click release; opening the window from it
+                // disposes it again.
                 System.Windows.Forms.NotifyIcon ni = new System.Windows.Forms.NotifyIcon
                 {
                     Icon = new System.Drawing.Icon(Application.GetResourceStream(new Uri("pack://application:,,,/Resources/bfa/other/icon.ico")).Stream),
@@ -725,10 +750,10 @@ namespace Launcher
                 {
                     Show();
                     WindowState = WindowState.Normal;
-                    ni.Visible = false;
+                    ni.Dispose();
                 };
                 System.Windows.Forms.ContextMenu cm = new System.Windows.Forms.ContextMenu();
-                cm.MenuItems.Add(0, new System.Windows.Forms.MenuItem(GetResourceValue<string>("m_Open"), new EventHandler(Show_Click)));
+                cm.MenuItems.Add(0, new System.Windows.Forms.MenuItem(GetResourceValue<string>("m_Open"), (_s, _e) => { Show_Click(_s, _e); ni.Dispose(); }));
                 cm.MenuItems.Add(1, new System.Windows.Forms.MenuItem(GetResourceValue<string>("m_Exit"), new EventHandler(Exit_Click)));
 
                 ni.ContextMenu = cm;
@@ -854,11 +879,18 @@ namespace Launcher
         {
             // The lambda is async, so StartNew returns as soon as the first await is reached.
             // Hashing and queueing then continue on a pool thread, which is why UI updates go
-            // through the Dispatcher.
+            // through the Dispatcher. A failure shows its error and shuts down.
             Task.Factory.StartNew(async () =>
             {
-                var octokitResults = await Extensions.GitHubExt.ListContentsOctokit();
-                DownloadFileInfosCompleted(octokitResults);
+                try
+                {
+                    var octokitResults = await Extensions.GitHubExt.ListContentsOctokit();
+                    DownloadFileInfosCompleted(octokitResults);
+                }
+                catch (Exception ex)
+                {
+                    ShowErrorAndShutdown(ex);
+                }
             });
         }
     }
