@@ -45,12 +45,12 @@ namespace Launcher
 
             try
             {
-                WebClient m_Client = new WebClient();
-                m_Client.DownloadProgressChanged += new DownloadProgressChangedEventHandler(
+                WebClient client = new WebClient();
+                client.DownloadProgressChanged += new DownloadProgressChangedEventHandler(
                 (_sender, _e) => DownloadProgress.Value = _e.ProgressPercentage);
 
-                m_Client.DownloadFileCompleted += new AsyncCompletedEventHandler(DownloadCompleted);
-                m_Client.DownloadFileAsync(m_LauncherLink, "New_LanbeVia.exe");
+                client.DownloadFileCompleted += new AsyncCompletedEventHandler(DownloadCompleted);
+                client.DownloadFileAsync(m_LauncherLink, "New_LanbeVia.exe");
             }
             catch
             { }

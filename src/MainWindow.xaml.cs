@@ -90,8 +90,8 @@ namespace Launcher
             { 88, 100 }  // [,0] - ENG, [,1] - RU | News button
         };
 
-        public const string m_NormalLauncherName = "LanbeVia.exe";
-        public const string m_TempLauncherName = "New_" + m_NormalLauncherName;
+        public const string c_NormalLauncherName = "LanbeVia.exe";
+        public const string c_TempLauncherName = "New_" + c_NormalLauncherName;
 
         public const string c_WowExeName = "DraleNia.exe";
 
@@ -138,22 +138,22 @@ namespace Launcher
             // It removes the old copy, copies itself to the normal name if needed, restarts under
             // that name and kills this process. Any failure here is swallowed, and startup
             // continues in this process.
-            if (executableName != m_NormalLauncherName)
+            if (executableName != c_NormalLauncherName)
             {
                 try
                 {
                     TryToDeleteOldVersion();
 
-                    if (!File.Exists(m_NormalLauncherName))
-                        File.Copy(executableName, m_NormalLauncherName);
+                    if (!File.Exists(c_NormalLauncherName))
+                        File.Copy(executableName, c_NormalLauncherName);
 
-                    Process.Start(m_NormalLauncherName);
+                    Process.Start(c_NormalLauncherName);
                     Process.GetCurrentProcess().Kill();
                 }
                 catch { }
             }
             else
-                m_TempLauncherName.DeleteFile();
+                c_TempLauncherName.DeleteFile();
 
             App.LanguageChanged += (s, e) =>
             {
@@ -793,11 +793,11 @@ namespace Launcher
             int timeout = 10;
             // The pre-decrement allows at most 9 attempts, with 200 ms pauses only after failed
             // deletes. That is roughly 1.8 s while the old process may still hold the file.
-            while (--timeout > 0 && File.Exists(m_NormalLauncherName))
+            while (--timeout > 0 && File.Exists(c_NormalLauncherName))
             {
                 try
                 {
-                    m_NormalLauncherName.DeleteFile();
+                    c_NormalLauncherName.DeleteFile();
                 }
                 catch
                 {
