@@ -160,9 +160,9 @@ namespace Launcher
                 Configuration.Instance.DefaultLanguage = App.Language;
                 Configuration.Save();
                 LoadNews();
-                UpdateButtonsWigth();
+                UpdateButtonsWidth();
             };
-            UpdateButtonsWigth();
+            UpdateButtonsWidth();
 
             // New wow cursor
             using (var uri = Application.GetResourceStream(new Uri("pack://application:,,,/Resources/img/cursors/wow.cur")).Stream)
@@ -362,7 +362,7 @@ namespace Launcher
 
         #region FrontEnd
 
-        private void UpdateButtonsWigth()
+        private void UpdateButtonsWidth()
         {
             Button[] buttons = new Button[] { linkMain, linkForums, linkControlPanel, linkNews };
             // The row order of m_ButtonsWidth must match this array: Main, Forums, ControlPanel,
@@ -462,7 +462,7 @@ namespace Launcher
                 // Проверяем SHA1
                 if (File.Exists(entry.FileName))
                 {
-                    using (SHA1 algoritm = SHA1.Create())
+                    using (SHA1 algorithm = SHA1.Create())
                     {
                         using (var file = File.OpenRead(entry.FileName))
                         {
@@ -477,7 +477,7 @@ namespace Launcher
                             Buffer.BlockCopy(data, 0, buffer, 0, data.Length); // Копируем заголовок
                             Buffer.BlockCopy(temp, 0, buffer, data.Length, temp.Length); // Копируем сами данные из файла
 
-                            byte[] result = algoritm.ComputeHash(buffer); // Вычисляем хеш данных
+                            byte[] result = algorithm.ComputeHash(buffer); // Вычисляем хеш данных
 
                             // Конвертируем результат
                             string resultstr = string.Empty;
