@@ -373,7 +373,7 @@ namespace Launcher
         #endregion
 
         // Utility
-        private string SetPath(string item)
+        private string GetGameFilePath(string item)
         {
             string clientPath = m_GamePath;
             if (!Directory.Exists(clientPath)) Directory.CreateDirectory(clientPath);
@@ -452,7 +452,7 @@ namespace Launcher
         {
             foreach (PatchInfo entry in files)
             {
-                entry.FileName = SetPath(entry.FileName);
+                entry.FileName = GetGameFilePath(entry.FileName);
                 // Entries whose resolved path falls outside the game folder are skipped entirely.
                 // They are neither hashed nor queued, and their Size is not added to the byte
                 // total.
@@ -511,7 +511,7 @@ namespace Launcher
         {
             // Posted before the empty check. With nothing queued, the UI switches straight to the
             // idle state, and that path also reloads the account list.
-            this.Dispatcher.BeginInvoke(new MakeVisibleInvisible(DownloadCompleted), m_filesToDownload.Count > 0);
+            this.Dispatcher.BeginInvoke(new MakeVisibleInvisible(ShowDownload), m_filesToDownload.Count > 0);
             if (m_filesToDownload.Count <= 0)
                 return;
 
@@ -570,7 +570,7 @@ namespace Launcher
                     // Called after every file, including non-final ones, so the idle state is
                     // briefly shown. The next _StartDownload call posts visible=true again while
                     // the queue is not empty.
-                    this.Dispatcher.BeginInvoke(new MakeVisibleInvisible(DownloadCompleted), false);
+                    this.Dispatcher.BeginInvoke(new MakeVisibleInvisible(ShowDownload), false);
 
                     // Остановка таймера (+Очистка)
                     sw.Stop();
@@ -604,7 +604,7 @@ namespace Launcher
                 return string.Format("{0:0}Kb", value / 1024);
         }
 
-        private void DownloadCompleted(bool visible)
+        private void ShowDownload(bool visible)
         {
             // Изменение боковых элементов
             if (visible)
@@ -679,8 +679,8 @@ namespace Launcher
                 {
                     // This cast assumes a selected item. If none is selected, the access throws
                     // and the catch below shows the error instead of launching.
-                    Configuration.Credentials password = (Configuration.Credentials)acc_list.SelectedItem;
-                    accountName = "SET accountName \"" + password.Login + "&" + password.GetPasswordForLua() + "\"";
+                    Configuration.Credentials account = (Configuration.Credentials)acc_list.SelectedItem;
+                    accountName = "SET accountName \"" + account.Login + "&" + account.GetPasswordForLua() + "\"";
 
                     Configuration.Instance.FavouriteAccount = acc_list.SelectedIndex;
                     Configuration.Save();
