@@ -50,7 +50,7 @@ namespace Launcher
                 (_sender, _e) => DownloadProgress.Value = _e.ProgressPercentage);
 
                 client.DownloadFileCompleted += new AsyncCompletedEventHandler(DownloadCompleted);
-                client.DownloadFileAsync(m_LauncherLink, "New_LanbeVia.exe");
+                client.DownloadFileAsync(m_LauncherLink, MainWindow.c_TempLauncherName);
             }
             catch
             { }
@@ -62,7 +62,7 @@ namespace Launcher
             {
                 if (!e.Cancelled && e.Error == null)
                 {
-                    Process.Start("New_LanbeVia.exe");
+                    Process.Start(MainWindow.c_TempLauncherName);
                     Process.GetCurrentProcess().Kill();
                 }
                 else
