@@ -2,8 +2,6 @@ using Launcher.Extensions;
 using Launcher.Json.Structures;
 using Launcher.Structures;
 using Microsoft.VisualBasic.Devices;
-using Newtonsoft.Json;
-using octo = Octokit;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
