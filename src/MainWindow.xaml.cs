@@ -373,9 +373,8 @@ namespace Launcher
         // Utility
         private string GetGameFilePath(string item)
         {
-            string clientPath = m_GamePath;
-            if (!Directory.Exists(clientPath)) Directory.CreateDirectory(clientPath);
-            return clientPath + @"\" + item;
+            if (!Directory.Exists(m_GamePath)) Directory.CreateDirectory(m_GamePath);
+            return m_GamePath + @"\" + item;
         }
 
         private static bool IsInsideGameFolder(string path)
