@@ -100,7 +100,7 @@ namespace Launcher
         private long m_totalBytesToReceive = 0L;
         private long m_prevReceived = 0L;
 
-        private Stopwatch sw = new Stopwatch();
+        private Stopwatch m_Stopwatch = new Stopwatch();
 
         private static Uri s_VersionLink = new Uri("https://updates.example/launcher/version");
 
@@ -516,7 +516,7 @@ namespace Launcher
             PatchInfo entry = m_filesToDownload.Dequeue();
 
             // Старт показа времени загрузки файла
-            sw.Start();
+            m_Stopwatch.Start();
 
             // Экземпляр клиента для загрузки
             using (var http = new WebClient())
@@ -543,7 +543,7 @@ namespace Launcher
 
                         // The stopwatch is reset after each file, so the speed is the current
                         // file's bytes over the current file's elapsed time.
-                        double currentSpeed = m_prevReceived / sw.Elapsed.TotalSeconds;
+                        double currentSpeed = m_prevReceived / m_Stopwatch.Elapsed.TotalSeconds;
                         string info = $"{GetResourceValue<string>("m_Downloaded")} ({m_downloadedFiles} / {m_countFilesToDownload}) : {DetectSize(m_totalBytesReceived)}  /  {DetectSize(m_totalBytesToReceive)}";
 
                         // Вычисление остатка от скорости загрузки
@@ -570,8 +570,8 @@ namespace Launcher
                     this.Dispatcher.BeginInvoke(new MakeVisibleInvisible(ShowDownload), false);
 
                     // Остановка таймера (+Очистка)
-                    sw.Stop();
-                    sw.Reset();
+                    m_Stopwatch.Stop();
+                    m_Stopwatch.Reset();
 
                     // Подсчет скачанных файлов (+Очистка данных для WebClient'а)
                     m_downloadedFiles++;
